@@ -309,7 +309,7 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
                 if (shopKeyPressed && !_lastShopKeyState)
                 {
                     showShop = !showShop;
-                    _cursorStateSet = false; // Reset cursor state when toggling
+                    _cursorStateSet = true; // Lets OnGUI lock the cursor again once the shop closes
                 }
                 _lastShopKeyState = shopKeyPressed;
 

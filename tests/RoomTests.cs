@@ -33,7 +33,7 @@ public class RoomTests : Session
         var output = Play($"config {Encode("ENABLE_Antidote=True\nPRICE_Antidote=3\nPERSIST_COINS=True\n")}", "keys PageDown", "keys LeftAlt B", "screen");
 
         Assert.Contains(Debug, output);
-        Assert.Contains("Label \"3 coins\"", output.Split("Label \"Antidote\"")[1].Split('\n')[1]);
+        Assert.StartsWith("Label \"3 coins\"", Line(output, "Label", "Label \"Antidote\""));
         var config = File.ReadAllText(ConfigFile);
         Assert.Contains("Antidote_Price = 3", config);
         Assert.Contains("PersistCoinsBetweenRuns = true", config);

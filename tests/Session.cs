@@ -45,11 +45,15 @@ public abstract class Session : IDisposable
 
     protected static string Encode(string config) => Convert.ToBase64String(Encoding.UTF8.GetBytes(config));
 
-    // The click on the centre of the first control on the screen (after the line naming `after`) that starts so.
+    // The first line of the screen (after the line that starts with `after`) that starts with `control`.
+    protected static string Line(string screen, string control, string? after = null) =>
+        screen.Split('\n').SkipWhile(line => after != null && !line.StartsWith(after)).Skip(after == null ? 0 : 1)
+            .First(line => line.StartsWith(control)).Trim();
+
+    // The click on the centre of that control.
     protected static string ClickOn(string screen, string control, string? after = null)
     {
-        var lines = screen.Split('\n').SkipWhile(line => after != null && !line.StartsWith(after));
-        var rect = Regex.Match(lines.First(line => line.StartsWith(control)), @"at \(([\d.]+), ([\d.]+), ([\d.]+), ([\d.]+)\)").Groups;
+        var rect = Regex.Match(Line(screen, control, after), @"at \(([\d.]+), ([\d.]+), ([\d.]+), ([\d.]+)\)").Groups;
         float Part(int i) => float.Parse(rect[i].Value);
         return $"click {Part(1) + Part(3) / 2} {Part(2) + Part(4) / 2}";
     }
