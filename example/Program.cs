@@ -12,6 +12,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
+Game.Start();
 while (Console.ReadLine() is { } line && Game.Play(line.Trim()))
 {
 }

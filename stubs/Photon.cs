@@ -105,8 +105,7 @@ namespace Photon.Pun
     public enum RpcTarget
     {
         All,
-        Others,
-        MasterClient
+        Others
     }
 
     public class PhotonView

@@ -355,14 +355,12 @@ namespace UnityEngine
     public enum CursorLockMode
     {
         None,
-        Locked,
-        Confined
+        Locked
     }
 
     public enum FindObjectsSortMode
     {
-        None,
-        InstanceID
+        None
     }
 
     public static class Resources
@@ -468,9 +466,7 @@ namespace UnityEngine
 
     public enum RenderMode
     {
-        ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace
+        ScreenSpaceOverlay
     }
 
     public class RectTransform : Component
