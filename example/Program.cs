@@ -92,7 +92,7 @@ public static class Game
                 PhotonNetwork.JoinRoom("room");
                 break;
             case "enter":
-                PhotonNetwork.CurrentRoom!.AddPlayer(new Photon.Realtime.Player(PhotonNetwork.CurrentRoom.Players.Count + 1, false));
+                PhotonNetwork.CurrentRoom!.AddPlayer(new Photon.Realtime.Player(false));
                 break;
             case "master":
                 PhotonNetwork.SetMasterClient(PhotonNetwork.IsMasterClient

@@ -18,26 +18,19 @@ namespace Photon.Realtime
 {
     public class Player
     {
-        public Player(int actorNumber, bool isLocal)
-        {
-            ActorNumber = actorNumber;
-            IsLocal = isLocal;
-        }
+        public Player(bool isLocal) => IsLocal = isLocal;
 
-        public int ActorNumber { get; }
         public bool IsLocal { get; }
     }
 
     public class Room
     {
-        public Room(string name, Player masterClient)
+        public Room(Player masterClient)
         {
-            Name = name;
             MasterClient = masterClient;
             Players.Add(masterClient);
         }
 
-        public string Name { get; }
         public Player MasterClient { get; internal set; }
         public List<Player> Players { get; } = new();
         public Hashtable CustomProperties { get; } = new();
@@ -104,7 +97,6 @@ namespace Photon.Pun
 {
     public enum RpcTarget
     {
-        All,
         Others
     }
 
@@ -119,7 +111,7 @@ namespace Photon.Pun
     {
         private static readonly List<object> Targets = new();
 
-        public static Photon.Realtime.Player LocalPlayer { get; } = new(1, true);
+        public static Photon.Realtime.Player LocalPlayer { get; } = new(true);
         public static Room? CurrentRoom { get; private set; }
         public static bool InRoom => CurrentRoom != null;
         public static bool IsMasterClient => CurrentRoom?.MasterClient == LocalPlayer;
@@ -130,7 +122,7 @@ namespace Photon.Pun
         // The local player makes the room and is its master client.
         public static void CreateRoom(string roomName)
         {
-            CurrentRoom = new Room(roomName, LocalPlayer);
+            CurrentRoom = new Room(LocalPlayer);
             Raise<IMatchmakingCallbacks>(target => target.OnCreatedRoom());
             Raise<IInRoomCallbacks>(target => target.OnJoinedRoom());
         }
@@ -138,7 +130,7 @@ namespace Photon.Pun
         // The local player joins a room whose master is another player.
         public static void JoinRoom(string roomName)
         {
-            CurrentRoom = new Room(roomName, new Photon.Realtime.Player(2, false));
+            CurrentRoom = new Room(new Photon.Realtime.Player(false));
             CurrentRoom.Players.Add(LocalPlayer);
             Raise<IInRoomCallbacks>(target => target.OnJoinedRoom());
         }

@@ -171,7 +171,7 @@ namespace UnityEngine
         internal static readonly List<Coroutine> Coroutines = new();
         internal static readonly List<(float at, Object obj)> Destroys = new();
 
-        public static void Frame(float seconds = 0.1f)
+        public static void Frame(float seconds)
         {
             Time.time += seconds;
             foreach (var coroutine in Coroutines.ToArray())
@@ -435,18 +435,11 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
     }
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-            pixels = new Color[width * height];
-        }
+        public Texture2D(int width, int height) => pixels = new Color[width * height];
 
         public Color[] pixels { get; private set; }
 
@@ -490,7 +483,6 @@ namespace UnityEngine
 
     public enum AudioRolloffMode
     {
-        Logarithmic,
         Linear
     }
 
@@ -544,7 +536,6 @@ namespace UnityEngine.Networking
     {
         public enum Result
         {
-            InProgress,
             Success,
             ConnectionError
         }
@@ -650,19 +641,16 @@ namespace TMPro
 
     public enum TextAlignmentOptions
     {
-        Left,
         Center
     }
 
     public enum TextWrappingModes
     {
-        NoWrap,
         Normal
     }
 
     public enum FontStyles
     {
-        Normal,
         Bold
     }
 }
