@@ -528,7 +528,9 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
             yield break; // Continue without audio
         }
 
-        // Create one persistent AudioSource on a hidden GameObject with proper settings
+        // Create one persistent AudioSource on a hidden GameObject with proper settings. A load
+        // started by a scene change can finish after another one, so an earlier host is destroyed.
+        if (audioHost != null) Destroy(audioHost);
         audioHost = new GameObject("SummitSupplyShopAudioHost");
         audioSource = audioHost.AddComponent<AudioSource>();
         audioSource.clip = coinSoundClip;
@@ -937,6 +939,8 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
 
             shopItems[itemName] = (currentPrice, defaults.itemID, defaults.prefabName);
         }
+
+        InvalidateUICache(); // Item count changed
     }
 
     private void BuyItem(string itemName, int price, ushort itemId)
@@ -1244,6 +1248,7 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
 
     private void UnpackConfigData(string configData)
     {
+        Config.SaveOnConfigSet = false; // The client's own config file keeps its settings
         try
         {
             var decodedBytes = Convert.FromBase64String(configData);
@@ -1270,8 +1275,8 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
                 {
                     var itemName = key.Substring("ENABLE_".Length);
                     // Only keys that already exist locally are applied, so items the host has but
-                    // this client lacks are ignored. Setting .Value overwrites this client's own
-                    // config entry with the host's value.
+                    // this client lacks are ignored. Setting .Value replaces this client's value
+                    // for the session only, as saving is off while the host's values are applied.
                     if (bool.TryParse(value, out var enabled) && itemEnableConfigs.ContainsKey(itemName))
                         itemEnableConfigs[itemName].Value = enabled;
                 }
@@ -1301,6 +1306,7 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
         {
             Log.LogError($"Error unpacking config: {ex.Message}");
         }
+        Config.SaveOnConfigSet = true;
     }
 
     // IInRoomCallbacks implementation

@@ -90,6 +90,8 @@ namespace BepInEx.Configuration
             }
         }
 
+        public bool SaveOnConfigSet { get; set; } = true;
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
@@ -159,7 +161,7 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
                 this.value = value;
-                _file.Save();
+                if (_file.SaveOnConfigSet) _file.Save();
             }
         }
 

@@ -26,7 +26,7 @@ public class RoomTests : Session
     }
 
     [Fact]
-    public void ClientTakesTheHostsConfigIntoItsOwnAndRebuildsTheShop()
+    public void ClientTakesTheHostsConfigForTheSessionWithoutSavingItAndRebuildsTheOpenShop()
     {
         Assert.DoesNotContain(Debug, Play("wait 2", "join", "keys PageDown"));
 
@@ -34,9 +34,15 @@ public class RoomTests : Session
 
         Assert.Contains(Debug, output);
         Assert.StartsWith("Label \"3 coins\"", Line(output, "Label", "Label \"Antidote\""));
+        Assert.Contains("Label \"Items: 88\"", output);
         var config = File.ReadAllText(ConfigFile);
-        Assert.Contains("Antidote_Price = 3", config);
-        Assert.Contains("PersistCoinsBetweenRuns = true", config);
+        Assert.Contains("Antidote_Price = 25", config);
+        Assert.Contains("PersistCoinsBetweenRuns = false", config);
+
+        output = Play($"config {Encode("ENABLE_Antidote=False\n")}", "screen");
+        Assert.Contains("Label \"Items: 87\"", output);
+        Assert.DoesNotContain("Label \"Antidote\"", output);
+        Assert.Contains("Antidote_Enable = true", File.ReadAllText(ConfigFile));
     }
 
     [Fact]
@@ -68,10 +74,10 @@ public class RoomTests : Session
             $"config {Encode("PRICE_Nonexistent=5\nno separator\nPRICE_Antidote=abc\nENABLE_Bandages=maybe\nMIN_Shore_LuggageBig=9\n")}");
 
         Assert.DoesNotContain("Error", output);
-        var config = File.ReadAllText(ConfigFile);
-        Assert.Contains("Shore_LuggageBig_Min = 9", config);
-        Assert.Contains("Antidote_Price = 25", config);
-        Assert.Contains("Bandages_Enable = true", config);
+        var config = Published(Play("master", "props"));
+        Assert.Contains("MIN_Shore_LuggageBig=9", config);
+        Assert.Contains("PRICE_Antidote=25", config);
+        Assert.Contains("ENABLE_Bandages=True", config);
         Assert.DoesNotContain("Nonexistent", config);
     }
 }
