@@ -342,8 +342,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class Cursor
@@ -439,11 +439,11 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height) => pixels = new Color[width * height];
+        private Color[] _pixels;
 
-        public Color[] pixels { get; private set; }
+        public Texture2D(int width, int height) => _pixels = new Color[width * height];
 
-        public void SetPixels(Color[] colors) => pixels = colors.ToArray();
+        public void SetPixels(Color[] colors) => _pixels = colors.ToArray();
 
         public void Apply()
         {
@@ -502,11 +502,9 @@ namespace UnityEngine
         public bool bypassReverbZones { get; set; }
         public Audio.AudioMixerGroup? outputAudioMixerGroup { get; set; }
         public float volume { get; set; } = 1f;
-        public bool isPlaying { get; private set; }
 
         public void Play()
         {
-            isPlaying = true;
             Console.WriteLine($"Playing {clip?.name} at volume {volume.ToString(CultureInfo.InvariantCulture)}");
         }
     }
