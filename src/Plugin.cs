@@ -273,7 +273,7 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
     private bool _debugMode;
     private string? _cachedBiome;
     internal static Plugin Instance { get; private set; } = null!;
-    internal static new ManualLogSource Log { get; private set; } = null!;
+    internal static ManualLogSource Log { get; private set; } = null!;
 
     [SuppressMessage("ReSharper", "Unity.IncorrectMonoBehaviourInstantiation")]
     public Plugin()
@@ -658,7 +658,7 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
             var r = Convert.ToInt32(hex.Substring(0, 2), 16);
             var g = Convert.ToInt32(hex.Substring(2, 2), 16);
             var b = Convert.ToInt32(hex.Substring(4, 2), 16);
-            return new Color((float)r / 255.0f, (float)g / 255.0f, (float)b / 255.0f, 1f);
+            return new Color(r / 255f, g / 255f, b / 255f, 1f);
         }
         catch
         {
@@ -1049,9 +1049,8 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
     private static void SyncInventory(Player player)
     {
         var syncData = new InventorySyncData(player.itemSlots, player.backpackSlot, player.tempFullSlot);
-        var photonView = player.photonView;
         // RpcTarget.Others is used because the local player already holds the changed data.
-        photonView.RPC("SyncInventoryRPC", RpcTarget.Others, Zorro.Core.Serizalization.IBinarySerializable.ToManagedArray(syncData), false);
+        player.photonView.RPC("SyncInventoryRPC", RpcTarget.Others, IBinarySerializable.ToManagedArray(syncData), false);
     }
 
     /// <summary>
@@ -1068,7 +1067,7 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
             if (ItemDatabase.TryGetItem(itemId, out var item))
                 return item.name;
             // Fallback: iterate all loaded items in case TryGetItem fails for game-pack items
-            foreach (var candidate in Zorro.Core.SingletonAsset<ItemDatabase>.Instance.Objects)
+            foreach (var candidate in SingletonAsset<ItemDatabase>.Instance.Objects)
             {
                 if (candidate.itemID == itemId)
                     return candidate.name;
@@ -1240,10 +1239,9 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
         // Pack other settings
         builder.AppendLine($"PERSIST_COINS={persistCoinsBetweenRuns.Value}");
 
-        var dataString = builder.ToString();
         // Base64 lets the whole multi-line block, including item names with apostrophes or
         // brackets, travel as one string room property.
-        return Convert.ToBase64String(Encoding.UTF8.GetBytes(dataString));
+        return Convert.ToBase64String(Encoding.UTF8.GetBytes(builder.ToString()));
     }
 
     private void UnpackConfigData(string configData)
@@ -1485,7 +1483,7 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
         if (_uiCacheValid) return;
         
         // Calculate layout parameters
-        _cachedItemsPerRow = Mathf.Max(3, Mathf.FloorToInt((float)(Screen.width - 100) / (itemWidth + spacing)));
+        _cachedItemsPerRow = Mathf.Max(3, Mathf.FloorToInt((Screen.width - 100) / (itemWidth + spacing)));
         
         _cachedTotalItems = shopItems.Count;
         // Rows are rounded up so a partial last row still counts. For example, 100 items in 9
@@ -1626,10 +1624,9 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
 
         try
         {
-            var itemInDatabase = ItemDatabase.TryGetItem(itemId, out var item);
-            if (itemInDatabase)
+            if (ItemDatabase.TryGetItem(itemId, out var item))
             {
-                var icon = item!.UIData.GetIcon();
+                var icon = item.UIData.GetIcon();
                 // Cache only icons that were found
                 if (icon != null)
                     _itemIconCache[itemId] = icon;
