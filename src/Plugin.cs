@@ -360,10 +360,10 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
         
         // A null key, or one with no config entry (for example a biome of "Unknown"), fails the
         // lookup below and grants no coins.
-        var luggageTypeName = GetLuggageConfigKey(luggage.spawnPool, luggage.gameObject.name);
+        var luggageKey = GetLuggageConfigKey(luggage.spawnPool, luggage.gameObject.name);
         
-        if (!string.IsNullOrEmpty(luggageTypeName) && Instance.luggageMinConfigs.TryGetValue(luggageTypeName, out var min) && 
-            Instance.luggageMaxConfigs.TryGetValue(luggageTypeName, out var max))
+        if (!string.IsNullOrEmpty(luggageKey) && Instance.luggageMinConfigs.TryGetValue(luggageKey, out var min) && 
+            Instance.luggageMaxConfigs.TryGetValue(luggageKey, out var max))
         {
             // Random.Range with int arguments excludes the upper bound, so +1 makes max inclusive.
             // For example, min 3 and max 5 yields 3, 4 or 5.
@@ -1018,7 +1018,7 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
                 return true;
 
             // Try backpack (only reachable if player owns a backpack)
-            if (TryGetBackpackFreeSlot(player, out var backpackSlots, out var freeSlotIndex))
+            if (TryGetBackpackFreeSlot(player, out var backpackData, out var freeSlotIndex))
             {
                 if (!ItemDatabase.TryGetItem(itemId, out var itemFromDatabase))
                     return false;
@@ -1027,7 +1027,7 @@ public class Plugin : BaseUnityPlugin, IInRoomCallbacks, IConnectionCallbacks, I
                 // refers to an entry that already exists.
                 var newInstanceData = new ItemInstanceData(Guid.NewGuid());
                 ItemInstanceDataHandler.AddInstanceData(newInstanceData);
-                backpackSlots.AddItem(itemFromDatabase, newInstanceData, freeSlotIndex);
+                backpackData.AddItem(itemFromDatabase, newInstanceData, freeSlotIndex);
 
                 // Send an explicit inventory-sync RPC to the other clients so their copy
                 // of this player's inventory and backpack data is updated.
