@@ -85,8 +85,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && Live.Contains(this);
+        public bool isActiveAndEnabled => Live.Contains(this);
     }
 
     public class MonoBehaviour : Behaviour
